@@ -77,7 +77,7 @@ namespace RaldaZa.Secure
                 version = 2,
                 flag = 1,
                 timeout = 1000,
-                password = SlmRuntime.StringToHex(ISAPIDefine.STR_SLIB_INIT_PASSWORD),
+                password = StringToHex(ISAPIDefine.STR_SLIB_INIT_PASSWORD),
             };
 
             var ret = _slmRuntime.slmInit(ref initParam);
