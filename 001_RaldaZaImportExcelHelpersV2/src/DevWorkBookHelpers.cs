@@ -1,4 +1,4 @@
-using RaldaZa.Framework.Core.Zip.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 using RaldaZa.ImportExcelHelpersV2.Common;
 using DevExpress.Spreadsheet;
 using System;
