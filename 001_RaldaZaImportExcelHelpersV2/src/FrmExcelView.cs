@@ -138,7 +138,7 @@ namespace RaldaZa.ImportExcelHelpersV2
         private List<MatchModel> GetMacthMatchModels(Worksheet sheet, bool titleRow)
         {
             var fa = GetFaModel(sheet.Name);
-            var fields = fa?.Fields ?? new List<FieldItem>();
+            var fields = fa.Fields;
             var models = fields.Select(field => new MatchModel { Name = field.Name, Caption = field.Caption, ReplaceMatch = field.ReplaceMatch }).ToList();
             for (int row = 0; row <= sheet.Rows.LastUsedIndex && models.All(model => model.ColIndex == -1); row++)
             {

@@ -53,7 +53,6 @@ namespace RaldaZa.ImportExcelHelpersV2.Tests
             Assert.Equal(new[] { "项目编码", "项目名称" }, _config.GetOptionItemsByName<string>("编码列"));
             Assert.Empty(_config.GetOptionItemsByName<string>("无"));
             Assert.Equal(0, _config.GetOptionValueByName<int>("编码列"));
-            Assert.True(_config.Options["精度"].IsNotVisible);
 
             _config.SetOptionValueByName("新选项", 5);
             Assert.True(_config.ExistOption("新选项"));

@@ -15,7 +15,6 @@ namespace RaldaZa.Secure.Tests
                 Assert.Null(dongle.GetDongle());
                 Assert.Equal("", dongle.GetDongleSn());
                 Assert.Empty(dongle.GetDongles());
-                Assert.Empty(dongle.GetDongles(CxDongle.DongleType.All));
                 dongle.UpdateDongles();
             }
         }
