@@ -210,7 +210,8 @@ namespace RaldaZa.ImportExcelHelpersV2
         /// Rule-based mode. It first finds the header: the first non-blank row, starting at row 1
         /// when there is a title row and at row 0 otherwise. Rows up to and including the header
         /// are then skipped. identSuccess carries over between rows, so an unmatched row can still
-        /// become a continuation record after an earlier row moved the cursor.
+        /// become a continuation record after an earlier row moved the cursor. The header search
+        /// ends at the last used row, so a blank sheet gives no rows.
         /// </summary>
         private List<T> GetExcelRowsOfUnident<T>(FrmExcelView frmExcelView) where T : new()
         {
@@ -218,12 +219,13 @@ namespace RaldaZa.ImportExcelHelpersV2
             var index = frmExcelView.TitleIdentShowed ? 0 : -1;
             String header;
             // A row counts as blank only when every existing cell is empty after trimming. The
-            // loop stops at the first non-blank row.
+            // loop stops at the first non-blank row, or at the last used row, so a blank sheet
+            // gives no rows.
             do
             {
                 index++;
                 header = string.Join("", worksheet.Rows[index].ExistingCells.Select(p => p.Value.ToString().Trim()));
-            } while (string.IsNullOrEmpty(header));
+            } while (string.IsNullOrEmpty(header) && index < worksheet.Rows.LastUsedIndex);
 
             int rowIndex = frmExcelView.TitleIdentShowed ? 1 : 0; // 是否有标题行
             bool identSuccess = false;
@@ -535,7 +537,7 @@ namespace RaldaZa.ImportExcelHelpersV2
             {
                 index++;
                 header = string.Join("", worksheet.Rows[index].ExistingCells.Select(p => p.Value.ToString().Trim()));
-            } while (string.IsNullOrEmpty(header));
+            } while (string.IsNullOrEmpty(header) && index < worksheet.Rows.LastUsedIndex);
 
             int rowIndex = frmExcelView.TitleIdentShowed ? 1 : 0; // 是否有标题行
             bool identSuccess = false;

@@ -77,7 +77,7 @@ namespace RaldaZa.ImportExcelHelpersV2.Tests
         [Fact]
         public void GetDataAndGetDataListFillTheContainers()
         {
-            var path = MakeWorkbook("list.xlsx", "清单一", "隐藏", "措施");
+            var path = MakeWorkbook("list.xlsx", "清单一", "隐藏", "措施", "空白");
 
             var single = Answer(() => new Entrance().GetData<Sheet>(Scheme), ChooseFile(path));
             Assert.Equal("清单一", single.SheetName);
@@ -86,8 +86,9 @@ namespace RaldaZa.ImportExcelHelpersV2.Tests
             Assert.Equal(Classified, single.CDataRows.Select(row => row.Ident));
 
             var list = Answer(() => new Entrance().GetDataList<Sheet>(Scheme), ChooseFile(path));
-            Assert.Equal(new[] { "清单一", "措施" }, list.Select(sheet => sheet.SheetName));
-            Assert.Equal(new[] { "分部分项", "措施项目" }, list.Select(sheet => sheet.FaModel.Caption));
+            Assert.Equal(new[] { "清单一", "措施", "空白" }, list.Select(sheet => sheet.SheetName));
+            Assert.Equal(new[] { "分部分项", "措施项目" }, list.Take(2).Select(sheet => sheet.FaModel.Caption));
+            Assert.Empty(list[2].CDataRows);
             Assert.Same(list[0].Configs, list[1].Configs);
             // The 措施 sheet's Fa binds no 项目编码 column, so its coded rows are not 清单 or 定额.
             Assert.Equal(new[] { "续前项", "续前项", "续前项", "目录", "X工程" }, list[1].CDataRows.Select(row => row.Ident));

@@ -40,7 +40,8 @@ namespace RaldaZa.ImportExcelHelpersV2.Tests
         public static readonly string[] Classified = { "续前项", "清单", "定额", "目录", "X工程" };
 
         /// <summary>
-        /// Writes a workbook with one sample sheet per name; a name starting with "隐藏" is a hidden sheet.
+        /// Writes a workbook with one sample sheet per name; a name starting with "隐藏" is a hidden sheet,
+        /// one starting with "空" a blank one.
         /// </summary>
         public static string MakeWorkbook(string fileName, params string[] sheetNames)
         {
@@ -60,6 +61,7 @@ namespace RaldaZa.ImportExcelHelpersV2.Tests
             foreach (var name in sheetNames)
             {
                 var sheet = book.CreateSheet(name);
+                if (name.StartsWith("空")) continue;
                 for (int r = 0; r < rows.Length; r++)
                 {
                     var row = sheet.CreateRow(r);
