@@ -100,23 +100,27 @@ namespace RaldaZa.ImportExcelHelpersV2.Tests
 
         /// <summary>
         /// Runs the call while a timer answers the dialogs it opens: each step is retried until it
-        /// finds its dialog and returns true. After 20 seconds every open dialog is cancelled.
+        /// finds its dialog and returns true. After 20 seconds a second timer cancels every open dialog,
+        /// also one that a step's own click opened.
         /// </summary>
         public static T Answer<T>(Func<T> call, params Func<bool>[] steps)
         {
             var pending = new Queue<Func<bool>>(steps);
-            var started = DateTime.Now;
             using (var timer = new Timer { Interval = 100 })
+            using (var timeout = new Timer { Interval = 20000 })
             {
                 timer.Tick += (sender, e) =>
                 {
                     timer.Stop();
                     if (pending.Count > 0 && pending.Peek()()) pending.Dequeue();
-                    if (DateTime.Now - started > TimeSpan.FromSeconds(20))
-                        foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.DialogResult = DialogResult.Cancel;
                     timer.Start();
                 };
+                timeout.Tick += (sender, e) =>
+                {
+                    foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.DialogResult = DialogResult.Cancel;
+                };
                 timer.Start();
+                timeout.Start();
                 var result = call();
                 Assert.Empty(pending);
                 return result;
@@ -132,8 +136,14 @@ namespace RaldaZa.ImportExcelHelpersV2.Tests
             {
                 var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == "Open");
                 if (dialog == null) return false;
-                Controls(dialog).OfType<ComboBox>().Last(box => box.GetType() == typeof(ComboBox)).Text = path;
-                Controls(dialog).OfType<Button>().First(button => button.Text == "Open").PerformClick();
+                var name = Controls(dialog).OfType<ComboBox>().Last(box => box.GetType() == typeof(ComboBox));
+                var open = Controls(dialog).OfType<Button>().First(button => button.Text == "Open");
+                // Mono's dialog refuses every file while the folder it remembers is gone, so go to the file's folder first.
+                foreach (var text in new[] { Path.GetDirectoryName(path), path })
+                {
+                    name.Text = text;
+                    open.PerformClick();
+                }
                 return true;
             };
         }
