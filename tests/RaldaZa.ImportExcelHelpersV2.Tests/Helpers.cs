@@ -128,7 +128,7 @@ namespace RaldaZa.ImportExcelHelpersV2.Tests
         }
 
         /// <summary>
-        /// Types the path into the open-file dialog's name box and presses Open.
+        /// Types the file's folder, then its path, into the open-file dialog's name box, pressing Open after each.
         /// </summary>
         public static Func<bool> ChooseFile(string path)
         {
