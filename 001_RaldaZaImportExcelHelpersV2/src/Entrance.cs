@@ -384,13 +384,13 @@ namespace RaldaZa.ImportExcelHelpersV2
                 #endregion 为了兼容附注说明读取
                 // The row is a heading only when every existing cell is merged, or sits in column
                 // 0 or 1, or in the hidden column. Empty rows and rows equal to the header text
-                // are excluded. A row that repeats the header is skipped without a record, so
-                // repeated page headers do not become headings.
+                // are excluded. A row that repeats the header, its cells trimmed as the header's
+                // are, is skipped without a record, so repeated page headers do not become headings.
                 if (values.All(x => x.IsMerged || (x.ColumnIndex == 0 || x.ColumnIndex == 1) || (x.ColumnIndex == frmExcelView.HiddenIndex)))
                 {
                     if (!string.IsNullOrEmpty(temp))
                     {
-                        if (temp == titleRowData)
+                        if (string.Join("", values.Select(p => p.Value.ToString().Trim())) == titleRowData)
                         {
                             //跳过标识的标题行
                             return true;
@@ -414,7 +414,7 @@ namespace RaldaZa.ImportExcelHelpersV2
         /// </summary>
         public T GetData<T>(string configFile, bool useFaAndOption = true, string defaultFa = null, bool isBanIdent = false) where T : new()
         {
-            FrmExcelView frmExcelView = new FrmExcelView(configFile, useFaAndOption, defaultFa, null, isBanIdent, true, false);
+            using FrmExcelView frmExcelView = new FrmExcelView(configFile, useFaAndOption, defaultFa, null, isBanIdent, true, false);
             var dialog = frmExcelView.ShowDialog();
             if (dialog == DialogResult.OK)
             {
@@ -447,7 +447,7 @@ namespace RaldaZa.ImportExcelHelpersV2
         /// </summary>
         public List<T> GetDataList<T>(string configFile, bool useFaAndOption = true, string defaultFa = null, bool isBanIdent = false) where T : new()
         {
-            FrmExcelView frmExcelView = new FrmExcelView(configFile, useFaAndOption, defaultFa, null, isBanIdent, true, true);
+            using FrmExcelView frmExcelView = new FrmExcelView(configFile, useFaAndOption, defaultFa, null, isBanIdent, true, true);
             var dialog = frmExcelView.ShowDialog();
             if (dialog == DialogResult.OK)
             {
@@ -670,7 +670,7 @@ namespace RaldaZa.ImportExcelHelpersV2
                 {
                     if (!string.IsNullOrEmpty(temp))
                     {
-                        if (temp == titleRowData)
+                        if (string.Join("", values.Select(p => p.Value.ToString().Trim())) == titleRowData)
                         {
                             //跳过标识的标题行
                             return true;

@@ -254,7 +254,7 @@ namespace RaldaZa.ImportExcelHelpersV2
             if (optionItem != null)
             {
                 string str = optionItem.Items ?? "";
-                return str.Split('|').Select(item => item.ToOrDefault<T>()).ToList();
+                return str.Length == 0 ? new List<T>() : str.Split('|').Select(item => item.ToOrDefault<T>()).ToList();
             }
             return new List<T>();
         }
@@ -286,7 +286,7 @@ namespace RaldaZa.ImportExcelHelpersV2
                     // ChangeIdentFa reads it. Two "idents" blocks with the same FaCaption make Add
                     // throw.
                     string FaCaption = ident.AttribAsString("FaCaption");
-                    Dictionary<string, IdentItem> cIdents = new Dictionary<string, IdentItem>();
+                    Dictionary<string, IdentItem> cIdents = new Dictionary<string, IdentItem>(StringComparer.OrdinalIgnoreCase);
                     foreach (var item in  ident.Elements())
                     {
                         var identItem = new IdentItem(item);
@@ -345,6 +345,7 @@ namespace RaldaZa.ImportExcelHelpersV2
             // With exactly one block that is already active, there is nothing to switch. Any
             // active set also blocks re-selection here, but only in that single-block case.
             if (IdentsList == null || (IdentsList.Count == 1 && Idents.Any())) return;
+            _idents = null;
             foreach (var identsItem in IdentsList)
             {
                 if (identsItem.Key.Split(';').Contains(fa))

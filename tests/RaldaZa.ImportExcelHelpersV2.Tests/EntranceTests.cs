@@ -19,6 +19,7 @@ namespace RaldaZa.ImportExcelHelpersV2.Tests
             Assert.Equal("平整场地", rows[1].Values["Name"]);
             Assert.Equal("m", rows[1].Values["Unit"]);
             Assert.Equal("清单", entrance.SheetName);
+            Assert.Empty(entrance.GetRowData<Row>(Scheme, fileName: MakeWorkbook("blank.xlsx", "空白")));
         }
 
         [Fact]
