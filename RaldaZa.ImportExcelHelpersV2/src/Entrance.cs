@@ -113,11 +113,11 @@ namespace RaldaZa.ImportExcelHelpersV2
         /// </summary>
         public List<T> GetRowDataHideForm<T>(Object parentForm, out String newFileName, string configFile, bool useFaAndOption = true, string defaultFa = null, string fileName = null) where T : new()
         {
-            bool @new;
+            bool isNew;
 
             FrmExcelView frmExcelView;
 
-            frmExcelView = FrmExcelView.GetInstance(out @new, configFile, useFaAndOption, defaultFa, fileName, false);
+            frmExcelView = FrmExcelView.GetInstance(out isNew, configFile, useFaAndOption, defaultFa, fileName, false);
 
             // The original taskbar flag and size are saved so they can be put back after the
             // dialog closes. They are restored on both paths before any return.
@@ -127,7 +127,7 @@ namespace RaldaZa.ImportExcelHelpersV2
 
             // Only a newly created instance is shrunk to 0x0 and kept off the taskbar. A reused
             // instance keeps its current size.
-            if (@new)
+            if (isNew)
             {
                 //隐藏窗体，避免闪屏幕
                 frmExcelView.ShowInTaskbar = false;
@@ -166,12 +166,12 @@ namespace RaldaZa.ImportExcelHelpersV2
             }
         }
 
-    /// <summary>
-    /// Tagged-row mode. A row is taken only when column 0 equals the dialog's checkFlag and column
-    /// 1 holds its tag. Empty tags and the "标题" tag are skipped, so header rows never become
-    /// records.
-    /// </summary>
-    private List<T> GetExcelRows<T>(FrmExcelView frmExcelView) where T : new()
+        /// <summary>
+        /// Tagged-row mode. A row is taken only when column 0 equals the dialog's checkFlag and column
+        /// 1 holds its tag. Empty tags and the "标题" tag are skipped, so header rows never become
+        /// records.
+        /// </summary>
+        private List<T> GetExcelRows<T>(FrmExcelView frmExcelView) where T : new()
         {
             var worksheet = frmExcelView.ActiveSheet;
             var typeArr = typeof(T).GetProperties().ToDictionary(p => p.Name);
@@ -266,7 +266,7 @@ namespace RaldaZa.ImportExcelHelpersV2
                                 if (Regex.IsMatch(itemString, matchString))
                                 {
                                     var entity = new T();
-                                    var listName = item.Key.ToString();
+                                    var listName = item.Key;
                                     SetValue(typeArr, entity, listName, "Ident");
                                     SetValue(typeArr, entity, Guid.NewGuid(), "BmGroup");
                                     SetValue(typeArr, entity, GetValues(worksheet, i, frmExcelView), "Values");
@@ -330,12 +330,12 @@ namespace RaldaZa.ImportExcelHelpersV2
             where T : new()
         {
             var values = worksheet.Rows[i].ExistingCells;
-            var temp = string.Join("", values.Select(p => p.Value));
+            var rowText = string.Join("", values.Select(p => p.Value));
             // Both the full-width and the ASCII colon are accepted. A project-name row is not
             // turned into a record. The row after it is also skipped, along with as many extra
             // rows as the tallest merge in that next row spans. For example, a merge two rows tall
             // gives i += 1 on top of i++. The caller's loop then adds one more.
-            if (Regex.IsMatch(temp, "工程名称：|工程名称:"))
+            if (Regex.IsMatch(rowText, "工程名称：|工程名称:"))
             {
                 i++;
                 var maxRow = 1;
@@ -356,20 +356,20 @@ namespace RaldaZa.ImportExcelHelpersV2
                 // "A1". "续前项" gives a continuation record.
                 if (frmExcelView.HiddenIndex != -1)
                 {
-                    var designIndex = worksheet.Cells[i, frmExcelView.HiddenIndex].Value.TextValue;
-                    if (!string.IsNullOrEmpty(designIndex))
+                    var note = worksheet.Cells[i, frmExcelView.HiddenIndex].Value.TextValue;
+                    if (!string.IsNullOrEmpty(note))
                     {
-                        if (designIndex.Contains("工程"))
+                        if (note.Contains("工程"))
                         {
                             var item = new T();
-                            SetValue(typeArr, item, Regex.Replace(designIndex, "\\(.*?\\)", ""), "Ident");
-                            SetValue(typeArr, item, Regex.Match(designIndex, "(?<=\\().*?(?=\\))").Value, "Ident2");
+                            SetValue(typeArr, item, Regex.Replace(note, "\\(.*?\\)", ""), "Ident");
+                            SetValue(typeArr, item, Regex.Match(note, "(?<=\\().*?(?=\\))").Value, "Ident2");
                             SetValue(typeArr, item, Guid.NewGuid(), "BmGroup");
                             SetValue(typeArr, item, GetValues(worksheet, i, frmExcelView), "Values");
                             list.Add(item);
                             return true;
                         }
-                        if (designIndex.Contains("续前项"))
+                        if (note.Contains("续前项"))
                         {
                             var item = new T();
                             SetValue(typeArr, item, "续前项", "Ident");
@@ -388,7 +388,7 @@ namespace RaldaZa.ImportExcelHelpersV2
                 // are, is skipped without a record, so repeated page headers do not become headings.
                 if (values.All(x => x.IsMerged || (x.ColumnIndex == 0 || x.ColumnIndex == 1) || (x.ColumnIndex == frmExcelView.HiddenIndex)))
                 {
-                    if (!string.IsNullOrEmpty(temp))
+                    if (!string.IsNullOrEmpty(rowText))
                     {
                         if (string.Join("", values.Select(p => p.Value.ToString().Trim())) == titleRowData)
                         {
@@ -528,9 +528,9 @@ namespace RaldaZa.ImportExcelHelpersV2
         /// </summary>
         private object? GetExcelRowsOfUnident(FrmExcelView frmExcelView, Type type, Worksheet worksheet)
         {
-            var list2 = typeof(List<>).MakeGenericType(type);
-            var list = Activator.CreateInstance(list2);
-            var addMethod = list2.GetMethod("Add");
+            var listType = typeof(List<>).MakeGenericType(type);
+            var list = Activator.CreateInstance(listType);
+            var addMethod = listType.GetMethod("Add");
             var index = frmExcelView.TitleIdentShowed ? 0 : -1;
             String header;
             do
@@ -566,7 +566,7 @@ namespace RaldaZa.ImportExcelHelpersV2
                                 if (Regex.IsMatch(itemString, matchString))
                                 {
                                     var entity = Activator.CreateInstance(type);
-                                    var listName = item.Key.ToString();
+                                    var listName = item.Key;
 
                                     SetValue(typeArr, entity, listName, "Ident");
                                     SetValue(typeArr, entity, Guid.NewGuid(), "BmGroup");
@@ -623,8 +623,8 @@ namespace RaldaZa.ImportExcelHelpersV2
         private bool IdentRows(FrmExcelView frmExcelView, Worksheet worksheet, System.Reflection.MethodInfo? addMethod, Type type, Dictionary<String, PropertyInfo> typeArr, string titleRowData, ref int i, ref object list)
         {
             var values = worksheet.Rows[i].ExistingCells;
-            var temp = string.Join("", values.Select(p => p.Value));
-            if (Regex.IsMatch(temp, "工程名称：|工程名称:"))
+            var rowText = string.Join("", values.Select(p => p.Value));
+            if (Regex.IsMatch(rowText, "工程名称：|工程名称:"))
             {
                 i++;
                 var maxRow = 1;
@@ -640,20 +640,20 @@ namespace RaldaZa.ImportExcelHelpersV2
                 #region //为了兼容附注说明读取
                 if (frmExcelView.HiddenIndex != -1)
                 {
-                    var designIndex = worksheet.Cells[i, frmExcelView.HiddenIndex].Value.TextValue;
-                    if (!string.IsNullOrEmpty(designIndex))
+                    var note = worksheet.Cells[i, frmExcelView.HiddenIndex].Value.TextValue;
+                    if (!string.IsNullOrEmpty(note))
                     {
-                        if (designIndex.Contains("工程"))
+                        if (note.Contains("工程"))
                         {
                             var item = Activator.CreateInstance(type);
-                            SetValue(typeArr, item, Regex.Replace(designIndex, "\\(.*?\\)", ""), "Ident");
-                            SetValue(typeArr, item, Regex.Match(designIndex, "(?<=\\().*?(?=\\))").Value, "Ident2");
+                            SetValue(typeArr, item, Regex.Replace(note, "\\(.*?\\)", ""), "Ident");
+                            SetValue(typeArr, item, Regex.Match(note, "(?<=\\().*?(?=\\))").Value, "Ident2");
                             SetValue(typeArr, item, Guid.NewGuid(), "BmGroup");
                             SetValue(typeArr, item, GetValues(worksheet, i, frmExcelView), "Values");
                             addMethod?.Invoke(list, new object[] { item });
                             return true;
                         }
-                        if (designIndex.Contains("续前项"))
+                        if (note.Contains("续前项"))
                         {
                             var item = Activator.CreateInstance(type);
                             SetValue(typeArr, item, "续前项", "Ident");
@@ -668,7 +668,7 @@ namespace RaldaZa.ImportExcelHelpersV2
 
                 if (values.All(x => x.IsMerged || (x.ColumnIndex == 0 || x.ColumnIndex == 1) || (x.ColumnIndex == frmExcelView.HiddenIndex)))
                 {
-                    if (!string.IsNullOrEmpty(temp))
+                    if (!string.IsNullOrEmpty(rowText))
                     {
                         if (string.Join("", values.Select(p => p.Value.ToString().Trim())) == titleRowData)
                         {

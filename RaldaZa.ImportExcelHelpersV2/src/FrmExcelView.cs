@@ -90,10 +90,10 @@ namespace RaldaZa.ImportExcelHelpersV2
         /// <summary>
         /// 共用的实例，没有或已释放时重新创建；它自动确认，并读取每次调用的文件
         /// </summary>
-        public static FrmExcelView GetInstance(out bool @new, string configFile, bool useFaAndOption, string defaultFa, string fileName, bool isBanIdent)
+        public static FrmExcelView GetInstance(out bool isNew, string configFile, bool useFaAndOption, string defaultFa, string fileName, bool isBanIdent)
         {
-            @new = _instance == null || _instance.IsDisposed;
-            if (@new)
+            isNew = _instance == null || _instance.IsDisposed;
+            if (isNew)
                 _instance = new FrmExcelView(configFile, useFaAndOption, defaultFa, fileName, isBanIdent, true, false);
             _instance._fileName = fileName;
             return _instance;
