@@ -338,21 +338,21 @@ namespace RaldaZa.ImportExcelHelpersV2
                 doc.XmlResolver = null;
                 doc.Load(tempXmlFile);
                 var elements = doc.GetElementsByTagName("cellStyleXfs");
-                var Xfselements = doc.GetElementsByTagName("cellXfs");
+                var cellXfsElements = doc.GetElementsByTagName("cellXfs");
                 if (elements == null || elements.Count == 0)
                 {
-                    var doc2 = doc.GetElementsByTagName("styleSheet");
-                    if (doc2 == null || doc2.Count == 0)
+                    var styleSheets = doc.GetElementsByTagName("styleSheet");
+                    if (styleSheets == null || styleSheets.Count == 0)
                         return false;
-                    var parent = doc.CreateElement("cellStyleXfs", doc2[0].NamespaceURI);
+                    var parent = doc.CreateElement("cellStyleXfs", styleSheets[0].NamespaceURI);
                     parent.SetAttribute("count", "1");
                     // The new cellStyleXfs goes in front of cellXfs, the order the styles part
                     // expects. This runs when cellStyleXfs is missing; if cellXfs is absent too,
                     // the node is InsertBefore'd against a null reference and lands at the end of
                     // styleSheet. The new elements take styleSheet's namespace.
-                    doc2[0].InsertBefore(parent, Xfselements[0]);
+                    styleSheets[0].InsertBefore(parent, cellXfsElements[0]);
 
-                    var child = doc.CreateElement("xf", doc2[0].NamespaceURI);
+                    var child = doc.CreateElement("xf", styleSheets[0].NamespaceURI);
                     child.SetAttribute("numFmtId", "0");//numFmtId="0"
                     child.SetAttribute("fontId", "0");
                     child.SetAttribute("fillId", "0");
@@ -360,9 +360,9 @@ namespace RaldaZa.ImportExcelHelpersV2
                     child.SetAttribute("xfId", "0");
                     parent.AppendChild(child);
 
-                    var child2 = doc.CreateElement("alignment", doc2[0].NamespaceURI);
-                    child2.SetAttribute("vertical", "center");
-                    child.AppendChild(child2);
+                    var alignment = doc.CreateElement("alignment", styleSheets[0].NamespaceURI);
+                    alignment.SetAttribute("vertical", "center");
+                    child.AppendChild(alignment);
 
                     doc.Save(tempXmlFile);
                     return true;

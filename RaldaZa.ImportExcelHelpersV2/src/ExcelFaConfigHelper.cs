@@ -19,14 +19,14 @@ namespace RaldaZa.ImportExcelHelpersV2
         /// </summary>
         private Dictionary<string, Dictionary<string, IdentItem>> IdentsList;
         #region Xml节点对应的字典及获取
-         /// <summary>
-         /// Until ChangeIdentFa runs, Load never fills this field, so Idents stays an empty
-         /// case-insensitive dictionary.
-         /// </summary>
-         private Dictionary<string, IdentItem> _idents;
-                                                       /// <summary>
-                                                       /// 条件集合
-                                                       /// </summary>
+        /// <summary>
+        /// Until ChangeIdentFa runs, Load never fills this field, so Idents stays an empty
+        /// case-insensitive dictionary.
+        /// </summary>
+        private Dictionary<string, IdentItem> _idents;
+        /// <summary>
+        /// 条件集合
+        /// </summary>
         public Dictionary<string, IdentItem> Idents => _idents ?? (_idents = new Dictionary<string, IdentItem>(StringComparer.OrdinalIgnoreCase));
         /// <summary>
         /// All of these dictionaries ignore case, so keys differing only by letter case clash with
@@ -46,11 +46,11 @@ namespace RaldaZa.ImportExcelHelpersV2
         /// </summary>
         public Dictionary<string, CmbItem> Cmbitems => _cmbitems ?? (_cmbitems = new Dictionary<string, CmbItem>(StringComparer.OrdinalIgnoreCase));
 
-        private Dictionary<string, Other> _otherses;
+        private Dictionary<string, Other> _others;
         /// <summary>
         /// 其它集合
         /// </summary>
-        public Dictionary<string, Other> Others => _otherses ?? (_otherses = new Dictionary<string, Other>(StringComparer.OrdinalIgnoreCase));
+        public Dictionary<string, Other> Others => _others ?? (_others = new Dictionary<string, Other>(StringComparer.OrdinalIgnoreCase));
         #endregion
 
         #region 构造函数
@@ -285,7 +285,7 @@ namespace RaldaZa.ImportExcelHelpersV2
                     // FaCaption may list several scheme captions separated by ';', as
                     // ChangeIdentFa reads it. Two "idents" blocks with the same FaCaption make Add
                     // throw.
-                    string FaCaption = ident.AttribAsString("FaCaption");
+                    string faCaption = ident.AttribAsString("FaCaption");
                     Dictionary<string, IdentItem> cIdents = new Dictionary<string, IdentItem>(StringComparer.OrdinalIgnoreCase);
                     foreach (var item in  ident.Elements())
                     {
@@ -293,7 +293,7 @@ namespace RaldaZa.ImportExcelHelpersV2
                         cIdents.Add(identItem.Name, identItem);
                     }
                     if (IdentsList == null) IdentsList= new Dictionary<string,Dictionary<string,IdentItem>>();
-                    IdentsList.Add(FaCaption,cIdents);
+                    IdentsList.Add(faCaption,cIdents);
                 }
             }
             var specialOperates = element.Element("SpecialOperates");

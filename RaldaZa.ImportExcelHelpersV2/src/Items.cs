@@ -92,12 +92,11 @@ namespace RaldaZa.ImportExcelHelpersV2
         /// <param name="caption">excel列标题</param>
         public FieldItem GetMathed(string caption)
         {
-            var caption1 ="," + caption + ",";
+            var delimitedCaption ="," + caption + ",";
             // The search is case-sensitive and the first field in list order wins. It returns null
             // when no field matches.
-            var item = Fields.Select(fieldItem => new { fieldItem, mathstr = "," + fieldItem.Match + "," })
-                .Where(b => b.mathstr.IndexOf(caption1) != -1).Select(b => b.fieldItem).FirstOrDefault();
-            return item;
+            return Fields.Select(fieldItem => new { fieldItem, delimitedMatch = "," + fieldItem.Match + "," })
+                .Where(b => b.delimitedMatch.IndexOf(delimitedCaption) != -1).Select(b => b.fieldItem).FirstOrDefault();
         }
 
         public string AttribAsString(XElement element,string name)
@@ -227,10 +226,10 @@ namespace RaldaZa.ImportExcelHelpersV2
             var ifes = element.Elements("If");
             if (ifes != null)
             {
-                foreach (var opti in ifes)
+                foreach (var ifElement in ifes)
                 {
-                    Ifitem optionitem = new Ifitem(opti);
-                    Ifes.Add(optionitem.Key, optionitem);
+                    Ifitem ifItem = new Ifitem(ifElement);
+                    Ifes.Add(ifItem.Key, ifItem);
                 }
             }
          
